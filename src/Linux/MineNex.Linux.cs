@@ -82,6 +82,11 @@ internal static partial class Native
     [LibraryImport(GLib, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial nint g_markup_escape_text(string text, nint length);
     [LibraryImport(GLib)] internal static partial void g_error_free(nint error);
+    /// <summary>
+    /// Safe to call from any thread; the function runs on the thread that runs the default main
+    /// loop and is removed when it returns zero.
+    /// </summary>
+    [LibraryImport(GLib)] internal static partial uint g_idle_add(nint function, nint data);
 
     /// <summary>
     /// Returns the handler id, which is needed to disconnect the handler later.
@@ -223,6 +228,13 @@ internal static partial class Native
     [LibraryImport(WebKit, StringMarshalling = StringMarshalling.Utf8)]
     internal static partial void webkit_security_manager_register_uri_scheme_as_cors_enabled(nint manager, string scheme);
     [LibraryImport(WebKit)] internal static partial void webkit_web_context_set_cache_model(nint context, int model);
+    /// <summary>
+    /// The callback receives each request of the scheme and the user data; it must finish every
+    /// request exactly once.
+    /// </summary>
+    [LibraryImport(WebKit, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial void webkit_web_context_register_uri_scheme(
+        nint context, string scheme, nint callback, nint userData, nint destroyNotify);
     [LibraryImport(WebKit)] internal static partial nint webkit_user_content_manager_new();
     [LibraryImport(WebKit)] internal static partial void webkit_user_content_manager_add_script(nint manager, nint script);
     /// <summary>

@@ -209,6 +209,18 @@ namespace MineNex.Linux
         [DllImport("libc.so.6", EntryPoint = "setenv", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
         internal static extern unsafe int setenv(byte* __name_native, byte* __value_native, int __overwrite_native);
 
+        private static unsafe int SetEnv(string name, string value, int overwrite)
+        {
+            // libc wants NUL-terminated strings; the UTF-8 encoder alone adds no terminator.
+            var nameBytes = System.Text.Encoding.UTF8.GetBytes(name + "\0");
+            var valueBytes = System.Text.Encoding.UTF8.GetBytes(value + "\0");
+            fixed (byte* namePointer = nameBytes)
+            fixed (byte* valuePointer = valueBytes)
+            {
+                return setenv(namePointer, valuePointer, overwrite);
+            }
+        }
+
         internal static void Set(string name, string value)
         {
             // The native environment is updated as well as .NET's, because native libraries read
