@@ -9,11 +9,16 @@ internal sealed class LauncherBridge
 {
     private readonly MainWindow _window;
     private readonly SplashScreen _splash;
+    private string? _folder;
+
+    private static string FolderFile => Path.Combine(MainWindow.AppDataFolder, "game-folder");
 
     internal LauncherBridge(MainWindow window, SplashScreen splash)
     {
         _window = window;
         _splash = splash;
+        // The folder chosen in an earlier run, as it was chosen.
+        if (File.Exists(FolderFile)) _folder = File.ReadAllText(FolderFile);
     }
 
     /// <summary>The page has loaded: the main window takes the splash's place.</summary>
@@ -22,4 +27,59 @@ internal sealed class LauncherBridge
         _window.Show();
         _splash.FadeOutAndClose();
     });
+
+    public void Minimize() => MainThread.Post(() => Native.gtk_window_iconify(_window.Window));
+
+    /// <summary>Destroying the window ends the main loop, and with it the program.</summary>
+    public void Close() => MainThread.Post(() => Native.gtk_widget_destroy(_window.Window));
+
+    /// <summary>The page's title bar is the window's: a press on it starts a move from the pointer.</summary>
+    public void Drag() => MainThread.Post(() =>
+    {
+        var seat = Native.gdk_display_get_default_seat(Native.gdk_display_get_default());
+        Native.gdk_device_get_position(Native.gdk_seat_get_pointer(seat), 0, out var x, out var y);
+        Native.gtk_window_begin_move_drag(_window.Window, 1, x, y, Native.gtk_get_current_event_time());
+    });
+
+    public object ChooseFolder()
+    {
+        var chosen = MainThread.Invoke(() =>
+        {
+            var chooser = Native.gtk_file_chooser_native_new("Chọn thư mục game", _window.Window,
+                Native.GTK_FILE_CHOOSER_ACTION_SELECT_FOLDER, "Chọn", "Huỷ");
+            try
+            {
+                Native.gtk_native_dialog_set_modal(chooser, 1);
+                if (_folder is not null) Native.gtk_file_chooser_set_current_folder(chooser, _folder);
+                return Native.gtk_native_dialog_run(chooser) == Native.GTK_RESPONSE_ACCEPT
+                    ? Native.TakeString(Native.gtk_file_chooser_get_filename(chooser))
+                    : null;
+            }
+            finally
+            {
+                Native.g_object_unref(chooser);
+            }
+        });
+        // Cancelling keeps the folder chosen before.
+        if (chosen is not null)
+        {
+            Directory.CreateDirectory(MainWindow.AppDataFolder);
+            File.WriteAllText(FolderFile, chosen);
+            _folder = chosen;
+        }
+        return State();
+    }
+
+    public object State()
+    {
+        var latest = NthInstaller.Latest;
+        return new
+        {
+            Folder = _folder,
+            GameFolder = NthInstaller.ResolveGameFolder(_folder),
+            Installed = NthInstaller.InstalledVersion(_folder ?? ""),
+            Latest = latest is null ? null : new { latest.Version, latest.Published, latest.Notes },
+            MediaNotice = MediaSupport.AudioSinkAvailable ? null : MediaSupport.MissingPluginsNotice,
+        };
+    }
 }

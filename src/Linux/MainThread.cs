@@ -11,6 +11,27 @@ internal static class MainThread
     internal static unsafe void Post(Action action)
         => Native.g_idle_add((nint)(delegate* unmanaged<nint, int>)&Run, GCHandle.ToIntPtr(GCHandle.Alloc(action)));
 
+    /// <summary>
+    /// Runs the function on the GTK main thread and waits for its result, for a command whose
+    /// answer depends on GTK; the function's exception is thrown here.
+    /// </summary>
+    internal static T Invoke<T>(Func<T> function)
+    {
+        var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(() =>
+        {
+            try
+            {
+                result.SetResult(function());
+            }
+            catch (Exception error)
+            {
+                result.SetException(error);
+            }
+        });
+        return result.Task.GetAwaiter().GetResult();
+    }
+
     [UnmanagedCallersOnly]
     private static int Run(nint data)
     {
