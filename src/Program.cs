@@ -192,7 +192,7 @@ internal static class NthInstaller
         return IsGameFolder(nested) ? nested : null;
     }
 
-    private static string RequireGameFolder(string? folder)
+    internal static string RequireGameFolder(string? folder)
         => ResolveGameFolder(folder) ?? throw new InvalidOperationException(
             "Chọn thư mục nshm chứa game\\nshm.exe, hoặc thư mục game chứa nshm.exe, UnityPlayer.dll và nshm_Data.");
 

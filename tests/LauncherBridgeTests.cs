@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using MineNex.Linux;
@@ -90,6 +92,89 @@ public sealed class LauncherBridgeTests : IDisposable
             using var state = JsonDocument.Parse(result!);
             Assert.Equal(chosen, state.RootElement.GetProperty("Folder").GetString());
             Assert.Equal(found, state.RootElement.GetProperty("GameFolder").GetString());
+        }
+    }
+
+    [Fact]
+    public void Install_WithoutReleaseInformation_Refuses()
+    {
+        Choose(TestFiles.MakeGame(TestFiles.NewFolder()));
+        var (result, error) = Call("Install");
+        Assert.Null(result);
+        Assert.Equal("Chưa có thông tin phát hành NTH. Hãy làm mới thông tin phát hành rồi thử lại.", error);
+    }
+
+    [Fact]
+    public void Uninstall_LeavesAForeignDllAsItWas()
+    {
+        var game = TestFiles.MakeGame(TestFiles.NewFolder());
+        File.WriteAllText(Path.Combine(game, "winhttp.dll"), "another mod");
+        Choose(game);
+        var (_, error) = Call("Uninstall");
+        Assert.StartsWith("Xung đột", error);
+        Assert.Equal("another mod", File.ReadAllText(Path.Combine(game, "winhttp.dll")));
+    }
+
+    [Fact]
+    public void Play_StartsWineInTheGameFolder_WithNativeWinhttpFirst()
+    {
+        var game = TestFiles.MakeGame(TestFiles.NewFolder());
+        var bin = TestFiles.NewFolder();
+        var report = Path.Combine(bin, "report");
+        File.WriteAllText(Path.Combine(bin, "wine"),
+            $"#!/bin/sh\necho \"$PWD|$1|$WINEDLLOVERRIDES\" > {report}.tmp && mv {report}.tmp {report}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "wine"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        Environment.SetEnvironmentVariable("WINEDLLOVERRIDES", "mscoree=d");
+        try
+        {
+            Choose(game);
+            Assert.Null(Call("Play").Error);
+            for (var i = 0; i < 100 && !File.Exists(report); i++) Thread.Sleep(50);
+            Assert.Equal($"{game}|nshm.exe|mscoree=d;winhttp=n,b", File.ReadAllText(report).Trim());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("WINEDLLOVERRIDES", null);
+        }
+    }
+
+    [Fact]
+    public void Refresh_RefusesAManifestTheKeyDidNotSign()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var served = Task.Run(() =>
+        {
+            var context = server.GetContext();
+            var body = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
+            {
+                payload = Convert.ToBase64String("{}"u8.ToArray()),
+                signature = Convert.ToBase64String(new byte[64]),
+            }));
+            context.Response.OutputStream.Write(body);
+            context.Response.Close();
+        });
+        Environment.SetEnvironmentVariable("VELMELIO_NTH_URL", $"http://127.0.0.1:{port}/nth/manifest.json");
+        try
+        {
+            var (result, error) = Call("Refresh");
+            Assert.Null(result);
+            Assert.Equal("Chữ ký thông tin phát hành NTH không hợp lệ.", error);
+            Assert.True(served.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Null(NthInstaller.Latest);
+            Assert.False(File.Exists(LauncherBridge.ManifestCache));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELMELIO_NTH_URL", null);
         }
     }
 }

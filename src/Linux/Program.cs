@@ -16,6 +16,7 @@ internal static class Program
         MainWindow.RegisterAppScheme();
         var splash = new SplashScreen();
         splash.Show();
+        NthInstaller.LoadCached(LauncherBridge.ManifestCache);
         _ = new MainWindow(splash);
         Native.gtk_main();
         return 0;
