@@ -63,13 +63,19 @@ public class NthInstallerTests
         Assert.Equal("", NthInstaller.InstalledVersion(game));
     }
 
+    /// <summary>An empty game folder and a DLL with the release record that describes it.</summary>
+    private static (string Game, string Source, NthDll Release) GameAndRelease()
+    {
+        var source = Path.Combine(TestFiles.NewFolder(), "winhttp.dll");
+        File.WriteAllText(source, "signed release");
+        return (TestFiles.MakeGame(TestFiles.NewFolder()), source,
+            new NthDll("1.2.0", new FileInfo(source).Length, NthInstaller.Hash(source)));
+    }
+
     [Fact]
     public void Install_PutsAMatchingDllIntoAnEmptyGameFolder()
     {
-        var game = TestFiles.MakeGame(TestFiles.NewFolder());
-        var source = Path.Combine(TestFiles.NewFolder(), "winhttp.dll");
-        File.WriteAllText(source, "signed release");
-        var release = new NthDll("1.2.0", new FileInfo(source).Length, NthInstaller.Hash(source));
+        var (game, source, release) = GameAndRelease();
 
         Assert.True(NthInstaller.Install(game, source, release, () => false));
 
@@ -81,10 +87,7 @@ public class NthInstallerTests
     [Fact]
     public void InstallAndUninstall_RefuseWhileRunning_ForAForeignDll_AndForAWrongSource()
     {
-        var game = TestFiles.MakeGame(TestFiles.NewFolder());
-        var source = Path.Combine(TestFiles.NewFolder(), "winhttp.dll");
-        File.WriteAllText(source, "signed release");
-        var release = new NthDll("1.2.0", new FileInfo(source).Length, NthInstaller.Hash(source));
+        var (game, source, release) = GameAndRelease();
 
         var running = Assert.Throws<InvalidOperationException>(() => NthInstaller.Uninstall(game, () => true));
         Assert.StartsWith("Game đang chạy.", running.Message);
