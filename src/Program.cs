@@ -281,6 +281,8 @@ internal static class NthInstaller
             committed = true;
 
             if (!IsReleaseDll(target, release)) throw new InvalidDataException("Kiểm tra SHA-256 sau cài thất bại.");
+            // The verified install no longer needs the old DLL, so no backup is left per update.
+            File.Delete(backup);
             return true;
         }
         catch

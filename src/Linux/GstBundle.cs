@@ -146,8 +146,9 @@ internal static class GstBundle
                 return;
             }
 
-            // The inner catch logs a failure while the links are being built. ActivePlugins stays
-            // empty in that case, so RemoveFrom leaves a launched process's environment untouched.
+            // The inner catch logs a failure while the links are being built. ActivePlugins is set
+            // together with the plugin path, so a failure before that leaves both untouched, and a
+            // failure after it still lets RemoveFrom restore a launched process's environment.
             try
             {
                 // The directory is cleared and rebuilt on every run, so links from an earlier set
@@ -194,6 +195,7 @@ internal static class GstBundle
                 _originalPluginPath = Environment.GetEnvironmentVariable("GST_PLUGIN_PATH_1_0");
                 // Ours first, ahead of any plugin path already set.
                 NativeEnvironment.Set("GST_PLUGIN_PATH_1_0", original.Length == 0 ? plugins : plugins + ":" + original);
+                ActivePlugins = candidates.Select(candidate => candidate.Plugin.File).ToList();
 
                 var cacheHome = Environment.GetEnvironmentVariable("XDG_CACHE_HOME");
                 var cacheRoot = !string.IsNullOrEmpty(cacheHome)
@@ -215,7 +217,6 @@ internal static class GstBundle
                 // later processes.
                 Native.gst_registry_scan_path(registry, plugins);
 
-                ActivePlugins = candidates.Select(candidate => candidate.Plugin.File).ToList();
                 // The linked tree is removed at exit. A failed delete is ignored, and the next run
                 // clears the tree before rebuilding it.
                 AppDomain.CurrentDomain.ProcessExit += (_, _) =>

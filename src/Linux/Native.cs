@@ -82,9 +82,10 @@ namespace MineNex.Linux
             // AggregateException.
             task.GetAwaiter().GetResult();
             var resultProperty = task.GetType().GetProperty("Result");
-            // A plain Task reports a Result through a runtime subtype, so only generic task types
-            // return a value. A non-generic Task serializes as null.
-            return task.GetType().IsGenericType ? resultProperty?.GetValue(task) : null;
+            // An async method declared as a plain Task still runs as a generic runtime subtype whose
+            // Result is an internal empty struct, so the declared return type decides: only
+            // Task<T> returns a value, and a non-generic Task serializes as null.
+            return method.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
         }
 
         private static object? Convert(System.Text.Json.JsonElement element, Type type)
