@@ -1,6 +1,6 @@
 namespace MineNex
 {
-    /// <summary>One nth_*.dll component entry: version, size and SHA-256 hash.</summary>
+    /// <summary>One NTH DLL: version, size and SHA-256 hash.</summary>
     internal sealed record NthDll(string Version, long DllSize, string DllSha256);
 
     /// <summary>
