@@ -207,20 +207,8 @@ namespace MineNex.Linux
 
     internal static partial class NativeEnvironment
     {
-        [DllImport("libc.so.6", EntryPoint = "setenv", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
-        internal static extern unsafe int setenv(byte* __name_native, byte* __value_native, int __overwrite_native);
-
-        private static unsafe int SetEnv(string name, string value, int overwrite)
-        {
-            // libc wants NUL-terminated strings; the UTF-8 encoder alone adds no terminator.
-            var nameBytes = System.Text.Encoding.UTF8.GetBytes(name + "\0");
-            var valueBytes = System.Text.Encoding.UTF8.GetBytes(value + "\0");
-            fixed (byte* namePointer = nameBytes)
-            fixed (byte* valuePointer = valueBytes)
-            {
-                return setenv(namePointer, valuePointer, overwrite);
-            }
-        }
+        [LibraryImport("libc.so.6", EntryPoint = "setenv", StringMarshalling = StringMarshalling.Utf8)]
+        private static partial int SetEnv(string name, string value, int overwrite);
 
         internal static void Set(string name, string value)
         {
