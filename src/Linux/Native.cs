@@ -154,15 +154,14 @@ namespace MineNex.Linux
             {
                 var provider = Native.gtk_css_provider_new();
                 Native.gtk_css_provider_load_from_data(provider, Css, -1, IntPtr.Zero);
-                // Priority 600 is GTK_STYLE_PROVIDER_PRIORITY_APPLICATION, so these rules override
-                // the theme.
+                // Application priority, so these rules override the theme.
                 Native.gtk_style_context_add_provider_for_screen(
-                    Native.gtk_widget_get_screen(window), provider, 600u);
+                    Native.gtk_widget_get_screen(window), provider, Native.GTK_STYLE_PROVIDER_PRIORITY_APPLICATION);
                 _cssInstalled = true;
             }
             Native.gtk_style_context_add_class(Native.gtk_widget_get_style_context(window), StyleClass);
             // Hand the window an empty client-side titlebar so no titlebar is drawn.
-            Native.gtk_window_set_titlebar(window, Native.gtk_box_new(0, 0));
+            Native.gtk_window_set_titlebar(window, Native.gtk_box_new(Native.GTK_ORIENTATION_HORIZONTAL, 0));
         }
     }
 
