@@ -1,23 +1,22 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Threading;
-using System.Threading.Tasks;
+using System.Text.Json;
 
 namespace MineNex.Linux
 {
     internal sealed class BridgeDispatcher
     {
         private readonly LauncherBridge _bridge;
-        private readonly Dictionary<string, System.Reflection.MethodInfo[]> _methods;
-        private readonly System.Collections.Concurrent.BlockingCollection<Action> _queue = new();
+        private readonly Dictionary<string, MethodInfo[]> _methods;
+        private readonly BlockingCollection<Action> _queue = new();
 
         internal BridgeDispatcher(LauncherBridge bridge)
         {
             _bridge = bridge;
             _methods = typeof(LauncherBridge)
-                .GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)
+                .GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
                 .Where(method => !method.IsSpecialName)
                 .GroupBy(method => method.Name, StringComparer.Ordinal)
                 .ToDictionary(group => group.Key, group => group.ToArray(), StringComparer.Ordinal);
@@ -30,19 +29,19 @@ namespace MineNex.Linux
             { IsBackground = true, Name = "LauncherBridge" }.Start();
         }
 
-        internal void Enqueue(string method, System.Text.Json.JsonElement args, Action<string?, string?> complete)
+        internal void Enqueue(string method, JsonElement args, Action<string?, string?> complete)
         {
             // Clone detaches the arguments from their JsonDocument, which the caller may dispose
             // before the worker runs the command. Undefined is kept as default because it has no
             // document to copy.
-            var argsCopy = args.ValueKind == System.Text.Json.JsonValueKind.Undefined ? default : args.Clone();
+            var argsCopy = args.ValueKind == JsonValueKind.Undefined ? default : args.Clone();
             _queue.Add(() =>
             {
                 try
                 {
-                    complete(System.Text.Json.JsonSerializer.Serialize(Invoke(method, argsCopy)), null);
+                    complete(JsonSerializer.Serialize(Invoke(method, argsCopy)), null);
                 }
-                catch (System.Reflection.TargetInvocationException error) when (error.InnerException != null)
+                catch (TargetInvocationException error) when (error.InnerException != null)
                 {
                     Log.Error("bridge " + method, error.InnerException);
                     complete(null, error.InnerException.Message);
@@ -55,14 +54,14 @@ namespace MineNex.Linux
             });
         }
 
-        private object? Invoke(string name, System.Text.Json.JsonElement args)
+        private object? Invoke(string name, JsonElement args)
         {
             // Only public, declared, non-special instance methods of LauncherBridge can be called,
             // looked up by exact case-sensitive name.
             if (!_methods.TryGetValue(name, out var overloads)) throw new MissingMethodException(nameof(LauncherBridge), name);
             // A non-array payload, such as an object, a scalar or nothing, counts as zero
             // arguments.
-            var argumentCount = args.ValueKind == System.Text.Json.JsonValueKind.Array ? args.GetArrayLength() : 0;
+            var argumentCount = args.ValueKind == JsonValueKind.Array ? args.GetArrayLength() : 0;
             // An overload whose parameter count matches the JSON array length wins. Otherwise the
             // overload with the most parameters is used, and missing trailing arguments convert
             // from an empty element.
@@ -88,47 +87,47 @@ namespace MineNex.Linux
             return method.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
         }
 
-        private static object? Convert(System.Text.Json.JsonElement element, Type type)
+        private static object? Convert(JsonElement element, Type type)
         {
             var kind = element.ValueKind;
             // Null and missing arguments become an empty string rather than null. Numbers, objects
             // and arrays arrive as their raw JSON text.
             if (type == typeof(string)) return kind switch
             {
-                System.Text.Json.JsonValueKind.String => element.GetString(),
-                System.Text.Json.JsonValueKind.Null or System.Text.Json.JsonValueKind.Undefined => "",
+                JsonValueKind.String => element.GetString(),
+                JsonValueKind.Null or JsonValueKind.Undefined => "",
                 _ => element.GetRawText(),
             };
             // Any nonzero number counts as true, and a string counts as true only when it parses
             // as "true" case-insensitively. Everything else is false.
             if (type == typeof(bool)) return kind switch
             {
-                System.Text.Json.JsonValueKind.True => true,
-                System.Text.Json.JsonValueKind.Number => element.GetDouble() != 0,
-                System.Text.Json.JsonValueKind.String => bool.TryParse(element.GetString(), out var parsed) && parsed,
+                JsonValueKind.True => true,
+                JsonValueKind.Number => element.GetDouble() != 0,
+                JsonValueKind.String => bool.TryParse(element.GetString(), out var parsed) && parsed,
                 _ => false,
             };
             if (type == typeof(int) || type == typeof(long) || type == typeof(double))
             {
                 var number = kind switch
                 {
-                    System.Text.Json.JsonValueKind.Number => element.GetDouble(),
-                    System.Text.Json.JsonValueKind.String when double.TryParse(element.GetString(),
-                        System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed) => parsed,
-                    System.Text.Json.JsonValueKind.True => 1,
+                    JsonValueKind.Number => element.GetDouble(),
+                    JsonValueKind.String when double.TryParse(element.GetString(),
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) => parsed,
+                    JsonValueKind.True => 1,
                     _ => 0,
                 };
                 // Fractions are truncated toward zero for int and long, so 2.9 becomes 2 and -2.9
                 // becomes -2. A value outside the target range makes ChangeType throw, and that
                 // error is reported through complete.
                 return System.Convert.ChangeType(type == typeof(double) ? number : Math.Truncate(number),
-                    type, System.Globalization.CultureInfo.InvariantCulture);
+                    type, CultureInfo.InvariantCulture);
             }
             // For other types, missing or null arguments yield the type's default instead of going
             // to the deserializer.
-            if (kind == System.Text.Json.JsonValueKind.Undefined || kind == System.Text.Json.JsonValueKind.Null)
+            if (kind == JsonValueKind.Undefined || kind == JsonValueKind.Null)
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
-            return System.Text.Json.JsonSerializer.Deserialize(element, type);
+            return JsonSerializer.Deserialize(element, type);
         }
     }
 
