@@ -80,11 +80,10 @@ namespace MineNex.Linux
             // overlaps it. A faulted task rethrows its own exception here rather than an
             // AggregateException.
             task.GetAwaiter().GetResult();
-            var resultProperty = task.GetType().GetProperty("Result");
             // An async method declared as a plain Task still runs as a generic runtime subtype whose
             // Result is an internal empty struct, so the declared return type decides: only
             // Task<T> returns a value, and a non-generic Task serializes as null.
-            return method.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
+            return method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")?.GetValue(task) : null;
         }
 
         private static object? Convert(JsonElement element, Type type)
