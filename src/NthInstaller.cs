@@ -237,7 +237,7 @@ internal static class NthInstaller
     // Throws when winhttp.dll is unknown/conflicting. Running is reported as blocked.
     internal static string? CheckTarget(string folder, Func<bool> isRunning)
     {
-        folder   = RequireGameFolder(folder);
+        folder = RequireGameFolder(folder);
         if (isRunning()) throw new InvalidOperationException(
             "Game đang chạy. Hãy thoát nshm.exe trước khi cài hoặc gỡ Việt hoá.");
         var target = Path.Combine(folder, "winhttp.dll");
@@ -250,7 +250,7 @@ internal static class NthInstaller
 
     internal static bool Install(string folder, string sourceDll, NthDll release, Func<bool> isRunning)
     {
-        folder   = RequireGameFolder(folder);
+        folder = RequireGameFolder(folder);
         var expected = CheckTarget(folder, isRunning);
         if (!IsReleaseDll(sourceDll, release))
             throw new InvalidDataException($"DLL không đúng kích thước hoặc SHA-256 của NTH {release.Version}.");
@@ -260,7 +260,7 @@ internal static class NthInstaller
 
         var target = Path.Combine(folder, "winhttp.dll");
         // Staged beside the target so File.Move and File.Replace stay on one volume.
-        var staged = Path.Combine(folder, "winhttp.dll." + "nth-" + Guid.NewGuid().ToString("N") + ".tmp");
+        var staged = Path.Combine(folder, "winhttp.dll.nth-" + Guid.NewGuid().ToString("N") + ".tmp");
         var backup = target + ".nth-" + Guid.NewGuid().ToString("N") + ".bak";
         var committed = false;
         try
@@ -302,7 +302,7 @@ internal static class NthInstaller
 
     internal static bool Uninstall(string folder, Func<bool> isRunning)
     {
-        folder   = RequireGameFolder(folder);
+        folder = RequireGameFolder(folder);
         var expected = CheckTarget(folder, isRunning);
         if (expected is null) return false;
         var target = Path.Combine(folder, "winhttp.dll");

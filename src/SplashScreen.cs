@@ -55,7 +55,7 @@ namespace MineNex
             // The destroy is posted back through MainThread because the continuation runs on a
             // thread-pool thread. The 320 ms delay gives the fade time to play before the window
             // goes.
-            System.Threading.Tasks.Task.Delay(320).ContinueWith(_ =>
+            Task.Delay(320).ContinueWith(_ =>
                 MainThread.Post(() => Native.gtk_widget_destroy(window)));
         }
     }
