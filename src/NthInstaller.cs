@@ -30,7 +30,7 @@ internal static class NthInstaller
         "b29dfa41750c365e78676d902a0385fa15bb2161e3d5d426824fb133d77c46ce");
     private static readonly byte[] ManifestKeyY = Convert.FromHexString(
         "1acc480b052f45550a5716fd8194982b9da29d8e8a2f64bcc392aeb0afc1de57");
-    private const int MaxManifestBytes = 256 * 1024;
+    private const int MaxManifestLength = 256 * 1024;
     private static NthRelease? _latest;
 
     /// <summary>
@@ -95,7 +95,7 @@ internal static class NthInstaller
     internal static NthRelease ParseManifest(string json)
     {
         // Length is counted in UTF-16 chars, not bytes, so the limit is about 256K characters.
-        if (json.Length > MaxManifestBytes) throw Bad();
+        if (json.Length > MaxManifestLength) throw Bad();
         byte[] payload;
         byte[] sig;
         using (var doc = JsonDocument.Parse(json))
