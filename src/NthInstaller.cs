@@ -260,7 +260,7 @@ internal static class NthInstaller
 
         var target = Path.Combine(folder, "winhttp.dll");
         // Staged beside the target so File.Move and File.Replace stay on one volume.
-        var staged = Path.Combine(folder, "winhttp.dll.nth-" + Guid.NewGuid().ToString("N") + ".tmp");
+        var staged = target + ".nth-" + Guid.NewGuid().ToString("N") + ".tmp";
         var backup = target + ".nth-" + Guid.NewGuid().ToString("N") + ".bak";
         var committed = false;
         try
